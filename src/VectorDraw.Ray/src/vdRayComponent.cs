@@ -10,16 +10,14 @@ using VectorDraw.Generics;
 using VectorDraw.Geometry;
 using VectorDraw.Professional.vdPrimaries;      //for vdFigure class
 using VectorDraw.Professional.vdObjects;        //for vdDocument class
-using VectorDraw.Professional.vdCollections;    //for vdLayers collection
 using VectorDraw.Professional.vdFigures;        //for vdLight class
-using VectorDraw.Professional.Constants;        //for Constants like vdConstRenderType.
 using VectorDraw.Serialize;
 using VectorDraw.WinMessages;
 using VectorDraw.Render.OpenGL;
 using VectorDraw.Professional.Components;
 using VectorDraw.Professional.Utilities;
 
-using RenderFormats;
+using PrimitiveRender3d = RenderFormats.PrimitiveRender3d;
 
 namespace vdRay
 {
@@ -821,7 +819,7 @@ namespace vdRay
                 this.RaiseError("ExportToFile", string.Format(vdRayComponent.errors[vdRayComponent.ErrorMessages.errorNo.Renderheight_0], (object)this.RenderHeight.ToString()));
                 return (string[])null;
             }
-            outputFolder = outputFolder.TrimEnd(System.IO.Path.DirectorySeparatorChar) + "\\";
+            outputFolder = outputFolder.TrimEnd(System.IO.Path.DirectorySeparatorChar) + System.IO.Path.DirectorySeparatorChar;
             Planes planes = new Planes();
             filename = outputFolder + System.IO.Path.GetFileName(filename);
             System.Collections.Generic.List<string> stringList = new System.Collections.Generic.List<string>();
@@ -1052,7 +1050,7 @@ namespace vdRay
                 viewZ = box.ZMax + 0.001;
             }
             else
-                viewZ = this.FocalLength;
+                viewZ = this.Document.Model.FocalLength;
             gPoint viewCamera = new gPoint(0.0, 0.0, viewZ);
             gPoint viewTarget = viewCamera + (gPoint)new VectorDraw.Geometry.Vector(0.0, 0.0, -1.0);
             gPoint cameraPosition = invertion.Transform(viewCamera);
@@ -2420,6 +2418,29 @@ namespace vdRay
             }
         }
 
+        private static void ApplyLights(PrimitiveRender3d.PrimitivesRender Primitives, double nearPlane, double farPlane, VectorDraw.Geometry.Matrix world2view)
+        {
+            int index = 0;
+            for (; index < Primitives.lights.Count && index < 8; ++index)
+            {
+                PrimitiveRender3d.LIGHT light = Primitives.lights[index];
+                OpenGLImports.LightName lightName = (OpenGLImports.LightName)((int)OpenGLImports.LightName.GL_LIGHT0 + index);
+                gPoint position = light.getPosition(world2view, -nearPlane, -farPlane);
+                VectorDraw.Geometry.Vector direction = light.getDirection(world2view);
+                float factor = (float)light.IntensityValue / 255f;
+                OpenGLImports.glLightfv(lightName, OpenGLImports.LightParameter.GL_DIFFUSE, new float[] { factor * light.color.R / 255f, factor * light.color.G / 255f, factor * light.color.B / 255f, 1f });
+                if (light.type == VectorDraw.Professional.vdFigures.LightType.Distant)
+                    OpenGLImports.glLightfv(lightName, OpenGLImports.LightParameter.GL_POSITION, new float[] { (float)-direction.x, (float)-direction.y, (float)-direction.z, 0f });
+                else
+                    OpenGLImports.glLightfv(lightName, OpenGLImports.LightParameter.GL_POSITION, new float[] { (float)position.x, (float)position.y, (float)position.z, 1f });
+                OpenGLImports.glLightfv(lightName, OpenGLImports.LightParameter.GL_SPOT_DIRECTION, new float[] { (float)direction.x, (float)direction.y, (float)direction.z });
+                OpenGLImports.glLightfv(lightName, OpenGLImports.LightParameter.GL_SPOT_CUTOFF, new float[] { light.type == VectorDraw.Professional.vdFigures.LightType.Spot ? (float)Math.Min(light.SpotAngle, 90.0) : 180f });
+                OpenGLImports.glEnable((OpenGLImports.GLCap)((int)OpenGLImports.GLCap.GL_LIGHT0 + index));
+            }
+            for (; index < 8; ++index)
+                OpenGLImports.glDisable((OpenGLImports.GLCap)((int)OpenGLImports.GLCap.GL_LIGHT0 + index));
+        }
+
         private static void InitOpenGLSelectMode()
         {
             OpenGLImports.glEnable(OpenGLImports.GLCap.GL_COLOR_MATERIAL);
@@ -2538,7 +2559,10 @@ namespace vdRay
                     OpenGLImports.glFrustum(-right, right, -top, top, frameProps.FocalLength, farPlane);
                 }
                 if (Environment.OSVersion.Platform >= PlatformID.Win32NT)
+                {
                     OpenGLImports.glScaled(1.0, -1.0, 1.0);
+                    OpenGLImports.glFrontFace(OpenGLImports.FrontFaceDirection.GL_CW);
+                }
                 OpenGLImports.glMatrixMode(OpenGLImports.MatrixMode.GL_MODELVIEW);
                 System.Drawing.Color background = rprops.Primitives.palette.Background;
                 OpenGLImports.glClearColor((float)background.R / 255f, (float)background.G / 255f, (float)background.B / 255f, 0f);

@@ -1,14 +1,11 @@
 using System;
 using System.Runtime.InteropServices;
 using VectorDraw.Professional.vdObjects;
-using VectorDraw.Professional.vdDocuments;
 using VectorDraw.Geometry;
 using VectorDraw.Serialize;
 using VectorDraw.Render;
-using VectorDraw.Geometry.Intersections;
 using System.Runtime.CompilerServices;
 
-using VectorDraw.Professional.CommandLineObjects;
 namespace vdRay
 {
     /// <summary>

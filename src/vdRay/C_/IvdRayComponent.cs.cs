@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
 using VectorDraw.Professional.vdObjects;
-using VectorDraw.Professional.vdDocuments;
 namespace vdRay
 {
     /// <summary>

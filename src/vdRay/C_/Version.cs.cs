@@ -1,11 +1,8 @@
 using System.Windows.Forms;
-using VectorDraw.Professional.ComponentWrappers;
 using VectorDraw.Professional.vdObjects;
 using VectorDraw.Serialize;
 using VectorDraw.Render;
 using VectorDraw.Professional.vdPrimaries;
-using VectorDraw.Professional.vdCollections;
-using VectorDraw.Professional.vdPrinting;
 namespace vdVersionInfo
 {
     static internal class Constants

@@ -10,21 +10,6 @@ using RenderFormats.PrimitiveRender3d;
 
 namespace vdRay
 {
-    /// <summary>
-    /// Interface IVdVideo defines the interface by 
-    /// which a vdVideo can be exported COM-aware.
-    /// </summary>
-    [ComVisible(true)]
-    public interface IVdVideo
-    {
-        int Width { get; }
-        int Height { get; }
-        int FrameNum { get; }
-        int FrameRate { get; }
-
-        object getFrame(int position);
-    }
-
     [ComVisible(true)]
     [ClassInterface(ClassInterfaceType.None)]
     [ComDefaultInterface(typeof(IVdVideo))]

@@ -9,7 +9,6 @@ namespace vdRay.Dialogs
     using VectorDraw.Generics;
     using VectorDraw.Geometry;
     using VectorDraw.Render;
-    using VectorDraw.Professional.ComponentModel;
     using VectorDraw.Serialize;
     using VectorDraw.Professional.Utilities;
     using VectorDraw.Professional.Dialogs;
