@@ -208,7 +208,7 @@ namespace vdRay
             BinaryReader binReader = new BinaryReader(mstream);
             try
             {
-                return new Bitmap(new MemoryStream(binReader.ReadBytes(bytesToRead)));
+                return (Bitmap)Image.FromStream(new MemoryStream(binReader.ReadBytes(bytesToRead)));
             }
             catch { return null; }
         }
