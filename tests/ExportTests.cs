@@ -65,8 +65,7 @@ namespace vdRay.Tests
         public void ExportIntoAMissingFolderFails()
         {
             vdRayComponent control = TestScene.Control(FaceBoxAndLine(), 80, 60);
-            List<string> errors = new List<string>();
-            control.OnError += delegate(object sender, string member, string message) { errors.Add(message); };
+            List<string> errors = TestScene.Errors(control);
             string folder = Path.Combine(TestScene.NewFolder(), "missing");
 
             Assert.Null(control.RenderDocumentModel(new object[] { "export", Path.Combine(folder, "scene.pov") }));

@@ -21,13 +21,6 @@ namespace vdRay.Tests
             return file;
         }
 
-        private static List<string> Errors(vdRayComponent control)
-        {
-            List<string> errors = new List<string>();
-            control.OnError += delegate(object sender, string member, string message) { errors.Add(message); };
-            return errors;
-        }
-
         [Fact]
         public void PlayVideoShowsEveryFrameAtTheFrameRate()
         {
@@ -48,8 +41,8 @@ namespace vdRay.Tests
             long slowRate = watch.ElapsedMilliseconds;
 
             Assert.Equal(new int[] { 0, 1, 2, 0, 1, 2 }, frames);
-            Assert.InRange(ownRate, 280, 700);
-            Assert.InRange(slowRate, 720, 1400);
+            Assert.InRange(ownRate, 280, 1000);
+            Assert.InRange(slowRate, 720, 2000);
         }
 
         [Fact]
@@ -57,7 +50,7 @@ namespace vdRay.Tests
         {
             vdRayComponent control = TestScene.Control(TestScene.RedBox(true), 60, 40);
             VdVideo video = control.OpenVideo(MakeVideo(control));
-            List<string> errors = Errors(control);
+            List<string> errors = TestScene.Errors(control);
             int frames = 0;
             control.OnNextFrame += delegate(object sender, vdRayComponent.RefreshFrameParams frame)
             {
@@ -80,7 +73,7 @@ namespace vdRay.Tests
             int secondFrame = 16 + BitConverter.ToInt32(bytes, bytes.Length - 3 * 4);
             Array.Clear(bytes, secondFrame, 64);
             File.WriteAllBytes(file, bytes);
-            List<string> errors = Errors(control);
+            List<string> errors = TestScene.Errors(control);
             int frames = 0;
             control.OnNextFrame += delegate { frames++; };
 

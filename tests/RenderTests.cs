@@ -12,13 +12,6 @@ namespace vdRay.Tests
 {
     public class RenderTests
     {
-        private static List<string> Errors(vdRayComponent control)
-        {
-            List<string> errors = new List<string>();
-            control.OnError += delegate(object sender, string member, string message) { errors.Add(message); };
-            return errors;
-        }
-
         [Theory]
         [InlineData(true)]
         [InlineData(false)]
@@ -65,7 +58,7 @@ namespace vdRay.Tests
         public void ASceneFileThatIsNotPovOrIsMissingFails()
         {
             vdRayComponent control = TestScene.Control(TestScene.RedBox(true), 60, 40);
-            List<string> errors = Errors(control);
+            List<string> errors = TestScene.Errors(control);
             string folder = TestScene.NewFolder();
             string text = Path.Combine(folder, "scene.txt");
             string missing = Path.Combine(folder, "missing.pov");
@@ -95,7 +88,7 @@ namespace vdRay.Tests
         public void StopFromAProgressHandlerEndsTheRender()
         {
             vdRayComponent control = TestScene.Control(TestScene.RedBox(true), 60, 40);
-            List<string> errors = Errors(control);
+            List<string> errors = TestScene.Errors(control);
             control.OnProgress += delegate(object sender, int percent, string job)
             {
                 if (job == "Rendering View" && percent >= 50)

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -60,6 +61,16 @@ namespace vdRay.Tests
             control.Antialiasing = false;
             control.Document = document;
             return control;
+        }
+
+        /// <summary>
+        /// The messages of the control's OnError events from now on.
+        /// </summary>
+        internal static List<string> Errors(vdRayComponent control)
+        {
+            List<string> errors = new List<string>();
+            control.OnError += delegate(object sender, string member, string message) { errors.Add(message); };
+            return errors;
         }
 
         internal static string NewFolder()
