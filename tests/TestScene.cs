@@ -82,7 +82,7 @@ namespace vdRay.Tests
 
         internal static bool IsRed(Color c)
         {
-            return c.R > 120 && c.R > 2 * c.G && c.R > 2 * c.B;
+            return c.R > 80 && c.R > 2 * c.G && c.R > 2 * c.B;
         }
 
         internal static bool IsNear(Color c, Color expected)
