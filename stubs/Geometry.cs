@@ -283,10 +283,23 @@ namespace VectorDraw.Geometry
             get { return this.Max.z; }
         }
 
-        internal void AddPoint(gPoint p)
+        /// <summary>
+        /// The box of the points; null when there are none.
+        /// </summary>
+        internal static Box FromPoints(IEnumerable<gPoint> points)
         {
-            this.Min = new gPoint(Math.Min(this.Min.x, p.x), Math.Min(this.Min.y, p.y), Math.Min(this.Min.z, p.z));
-            this.Max = new gPoint(Math.Max(this.Max.x, p.x), Math.Max(this.Max.y, p.y), Math.Max(this.Max.z, p.z));
+            Box box = null;
+            foreach (gPoint p in points)
+            {
+                if (box == null)
+                    box = new Box(p, p);
+                else
+                {
+                    box.Min = new gPoint(Math.Min(box.Min.x, p.x), Math.Min(box.Min.y, p.y), Math.Min(box.Min.z, p.z));
+                    box.Max = new gPoint(Math.Max(box.Max.x, p.x), Math.Max(box.Max.y, p.y), Math.Max(box.Max.z, p.z));
+                }
+            }
+            return box;
         }
 
         /// <summary>
@@ -294,16 +307,10 @@ namespace VectorDraw.Geometry
         /// </summary>
         public void TransformBy(Matrix m)
         {
-            gPoint min = this.Min, max = this.Max;
-            Box result = null;
+            gPoint[] corners = new gPoint[8];
             for (int corner = 0; corner < 8; corner++)
-            {
-                gPoint p = m.Transform(new gPoint((corner & 1) == 0 ? min.x : max.x, (corner & 2) == 0 ? min.y : max.y, (corner & 4) == 0 ? min.z : max.z));
-                if (result == null)
-                    result = new Box(p, p);
-                else
-                    result.AddPoint(p);
-            }
+                corners[corner] = m.Transform(new gPoint((corner & 1) == 0 ? this.Min.x : this.Max.x, (corner & 2) == 0 ? this.Min.y : this.Max.y, (corner & 4) == 0 ? this.Min.z : this.Max.z));
+            Box result = FromPoints(corners);
             this.Min = result.Min;
             this.Max = result.Max;
         }

@@ -82,17 +82,11 @@ namespace VectorDraw.Render
             if (result.lights.Count == 0)
                 result.lights.Add(new LIGHT(true, LightType.Distant, new gPoint(), new Vector(0, 0, -1), Color.White, 255, 0, 0));
             result.sectionclips.AddRange(document.Model.SectionClips);
+            List<gPoint> points = new List<gPoint>();
             foreach (PenStylePrimitiveObjects item in result.items)
                 foreach (Primitive primitive in item.items)
-                    foreach (gPoint p in primitive.Points)
-                    {
-                        if (result.extents == null)
-                            result.extents = new Box(p, p);
-                        else
-                            result.extents.AddPoint(p);
-                    }
-            if (result.extents == null)
-                result.extents = new Box(new gPoint(), new gPoint());
+                    points.AddRange(primitive.Points);
+            result.extents = Box.FromPoints(points) ?? new Box(new gPoint(), new gPoint());
             if (meter != null)
                 meter.stop();
             return result;
