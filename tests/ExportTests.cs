@@ -123,7 +123,7 @@ namespace vdRay.Tests
         public void SectionClipsClipEveryFigureWithAtMostSixPlanes()
         {
             vdDocument document = FaceBoxAndLine();
-            document.Model.SectionClips.Add(new SECTION(new gPoint(0, 0, 1), new Vector(0, 0, 1)));
+            document.Model.SectionClips.Add(new SECTION(new gPoint(0, 0, 1), new Vector(0, 0, 2)));
             string scene = ExportScene(TestScene.Control(document, 80, 60));
             Assert.Equal(2, Regex.Matches(scene, "clipped_by").Count);
             Assert.Equal(2, Regex.Matches(scene, @"plane \{ <-?0, -1, -?0>, -1 \}").Count);
@@ -149,7 +149,7 @@ namespace vdRay.Tests
             Assert.Contains("      count 80\n", scene);
             Assert.Contains("      error_bound 0.4\n", scene);
             Assert.Contains("      pretrace_end 0.02\n", scene);
-            Assert.Contains("#ambient_light 0", scene);
+            Assert.Contains("    }\n    ambient_light 0\n}\n", scene);
         }
 
         [Fact]

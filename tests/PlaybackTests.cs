@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
+using System.Windows.Forms;
 using vdRay.Dialogs;
 using Xunit;
 
@@ -39,10 +40,23 @@ namespace vdRay.Tests
             watch.Restart();
             control.PlayVideo(video, 4);
             long slowRate = watch.ElapsedMilliseconds;
+            Timer guard = new Timer();
+            guard.Interval = 8000;
+            guard.Tick += delegate
+            {
+                guard.Stop();
+                throw new TimeoutException("PlayVideo at one frame a second did not end.");
+            };
+            guard.Start();
+            watch.Restart();
+            control.PlayVideo(video, 1);
+            long oneASecond = watch.ElapsedMilliseconds;
+            guard.Dispose();
 
-            Assert.Equal(new int[] { 0, 1, 2, 0, 1, 2 }, frames);
+            Assert.Equal(new int[] { 0, 1, 2, 0, 1, 2, 0, 1, 2 }, frames);
             Assert.InRange(ownRate, 280, 1000);
             Assert.InRange(slowRate, 720, 2000);
+            Assert.InRange(oneASecond, 2900, 5000);
         }
 
         [Fact]

@@ -47,11 +47,14 @@ namespace vdRay.Tests
         {
             vdRayComponent control = TestScene.Control(TestScene.RedBox(true), 60, 40);
             string[] files = (string[])control.RenderDocumentModel(new object[] { "export", Path.Combine(TestScene.NewFolder(), "box.pov") });
+            File.AppendAllText(files[0], "#declare user_color = rgb <0, 0, 1> ;\nbackground { color user_color }\n");
 
             Bitmap image = (Bitmap)control.RenderDocumentModel(files[0]);
 
             Assert.Equal(new Size(60, 40), image.Size);
             Assert.True(TestScene.IsRed(image.GetPixel(30, 20)));
+            Assert.True(TestScene.IsNear(image.GetPixel(3, 3), Color.Blue));
+            Assert.Contains("#declare user_color = rgb <0, 0, 1> ;\n", File.ReadAllText(files[0]));
         }
 
         [Fact]

@@ -377,8 +377,6 @@ namespace vdRay
             versionKey.Close();
             RegistryKey categoriesKey = clsidKey.CreateSubKey("Implemented Categories");
             categoriesKey.CreateSubKey("{40FC6ED4-2438-11CF-A3DB-080036F12502}").Close();
-            categoriesKey.CreateSubKey("{7DD95801-9882-11CF-9FA9-00AA006C42C4}").Close();
-            categoriesKey.CreateSubKey("{7DD95802-9882-11CF-9FA9-00AA006C42C4}").Close();
             categoriesKey.Close();
             clsidKey.Close();
         }
@@ -395,8 +393,8 @@ namespace vdRay
             registryKey.DeleteSubKeyTree("TypeLib");
             registryKey.DeleteSubKeyTree("Version");
             registryKey.DeleteSubKeyTree("Implemented Categories\\{40FC6ED4-2438-11CF-A3DB-080036F12502}");
-            registryKey.DeleteSubKeyTree("Implemented Categories\\{7DD95801-9882-11CF-9FA9-00AA006C42C4}");
-            registryKey.DeleteSubKeyTree("Implemented Categories\\{7DD95802-9882-11CF-9FA9-00AA006C42C4}");
+            registryKey.DeleteSubKeyTree("Implemented Categories\\{7DD95801-9882-11CF-9FA9-00AA006C42C4}", false);
+            registryKey.DeleteSubKeyTree("Implemented Categories\\{7DD95802-9882-11CF-9FA9-00AA006C42C4}", false);
         }
 
         private unsafe void RefreshPreview(
@@ -1864,9 +1862,9 @@ namespace vdRay
                 {
                     for (int corner = 0; corner < 3; ++corner)
                     {
-                        int vertexIndex = triangles[index][corner];
-                        if ((gPoint)normalVertices[vertexIndex] == (gPoint)null)
-                            normalVertices[vertexIndex] = normalTriangles[index];
+                        int normalSlot = hasCornerNormals ? index * 3 + corner : triangles[index][corner];
+                        if ((gPoint)normalVertices[normalSlot] == (gPoint)null)
+                            normalVertices[normalSlot] = normalTriangles[index];
                     }
                 }
                 this.m_file.Write("    normal_vectors\n");
@@ -2119,19 +2117,21 @@ namespace vdRay
         private static string EditPov(string filename, string[] declares)
         {
             System.IO.FileStream tempStream = System.IO.File.Open(filename + ".tmp", System.IO.FileMode.CreateNew, System.IO.FileAccess.Write);
+            System.IO.StreamReader reader = null;
             try
             {
                 string header = "";
                 foreach (string declare in declares)
                     header = header + declare + "\n";
                 System.IO.StreamWriter writer = new System.IO.StreamWriter((System.IO.Stream)tempStream);
-                System.IO.StreamReader reader = new System.IO.StreamReader((System.IO.Stream)System.IO.File.Open(filename, System.IO.FileMode.Open));
+                reader = new System.IO.StreamReader((System.IO.Stream)System.IO.File.Open(filename, System.IO.FileMode.Open));
                 writer.Write(header);
                 writer.Flush();
+                int lineIndex = 0;
                 string line = reader.ReadLine();
                 while (line != null)
                 {
-                    if (!line.Contains("#declare"))
+                    if (lineIndex++ >= declares.Length)
                         writer.WriteLine(line);
                     line = reader.ReadLine();
                 }
@@ -2144,6 +2144,12 @@ namespace vdRay
             }
             catch (Exception ex)
             {
+                tempStream.Dispose();
+                if (reader != null)
+                    reader.Dispose();
+                // Once the scene is deleted, the temp file holds it.
+                if (System.IO.File.Exists(filename))
+                    System.IO.File.Delete(filename + ".tmp");
                 return ex.Message;
             }
             tempStream.Dispose();
@@ -2205,13 +2211,13 @@ namespace vdRay
         {
             System.IO.StreamReader reader = System.IO.File.OpenText(filename);
             List<string> declares = new List<string>();
-            string line = reader.ReadLine();
+            string line = reader.ReadLine() ?? "";
             do
             {
                 declares.Add(line);
                 line = reader.ReadLine();
             }
-            while (line.Contains("#declare"));
+            while (line != null && line.Contains("#declare"));
             reader.Close();
             reader.Dispose();
             return declares.ToArray();
@@ -2684,7 +2690,9 @@ namespace vdRay
                             foreach (vdPointView pointView in pointViews)
                             {
                                 string[] declares = vdRayComponent.GetNewDeclares(new VectorDraw.Render.PrimitivesExport.RenderProperties(primitives, true, this.FocalLength, this.LensAngle, 1.0, this.Aspect, pointView.TwistAngle, pointView.CameraPosition, pointView.CameraPosition + (gPoint)pointView.TargetDirection));
-                                vdRayComponent.EditPov(povFilename, declares);
+                                string errorMessage = vdRayComponent.EditPov(povFilename, declares);
+                                if (errorMessage != null)
+                                    throw new Exception(errorMessage);
                                 Bitmap frame = this.RenderDocumentModel(povFilename) as Bitmap;
                                 if (frame == null)
                                 {
@@ -2693,6 +2701,7 @@ namespace vdRay
                                 }
                                 if (!this.RaiseOnNextFrame(frame, frameIndex, video.FrameNum))
                                     video.AddFrame(frame, stream);
+                                frame.Dispose();
                                 ++frameIndex;
                             }
                         }
@@ -2779,7 +2788,7 @@ namespace vdRay
                     Application.DoEvents();
                     elapsed = DateTime.Now - frameStart;
                 }
-                while (elapsed.Milliseconds < frameInterval || this.mPlayMode == vdRayComponent.PlayMode.Pause);
+                while (elapsed.TotalMilliseconds < frameInterval || this.mPlayMode == vdRayComponent.PlayMode.Pause);
                 if (this.Visible)
                 {
                     try
@@ -2795,6 +2804,7 @@ namespace vdRay
                         return;
                     }
                 }
+                frame.Dispose();
             }
             this.Play();
             this.State = vdRayComponent.RenderState.Idle;

@@ -542,7 +542,7 @@ namespace vdRay
 			stream.Write("    }\n"); 
 			if (!UseAmbientLight)
 			{
-				stream.Write("  #ambient_light 0\n");
+				stream.Write("    ambient_light 0\n");
 			}
 			return true;
 

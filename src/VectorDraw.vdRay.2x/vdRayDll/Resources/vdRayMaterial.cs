@@ -471,7 +471,7 @@ namespace vdRay
 						m_roughness = 0.001;
 						m_reflection = 0.75;
 						m_refraction = 1;
-						m_Metallic = 0;
+						m_Metallic = 1;
 						break;
 					}
 					case MaterialType.Glass:
@@ -531,7 +531,7 @@ namespace vdRay
 						m_roughness = 0.001;
 						m_reflection = 0.75;
 						m_refraction = 1;
-						m_Metallic = 1;
+						m_Metallic = 0;
 						break;
 					}
 				}

@@ -84,10 +84,10 @@ namespace vdRay
 			Vector plane_normal = new Vector(direction);
 			Vector plane_position = new Vector(position);
 			plane_normal.Normalize();
-			double D = direction.Dot(plane_position);
-			m_a =-direction.x;
-			m_b =-direction.z;
-			m_c =-direction.y;
+			double D = plane_normal.Dot(plane_position);
+			m_a =-plane_normal.x;
+			m_b =-plane_normal.z;
+			m_c =-plane_normal.y;
 			m_d =-D; //invert the direction and use as arbitrary plane
         }
     }

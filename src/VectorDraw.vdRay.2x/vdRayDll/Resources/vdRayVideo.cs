@@ -182,7 +182,16 @@ namespace vdRay
                 stream = File.Open(videoFileName, FileMode.Open, FileAccess.Read, FileShare.Read);
             }
             catch { return null; }
-            VdVideo video = Open(stream);
+            VdVideo video;
+            try
+            {
+                video = Open(stream);
+            }
+            catch
+            {
+                stream.Dispose();
+                throw;
+            }
             video.disposeOpenStream = true;
             return video;
         }
