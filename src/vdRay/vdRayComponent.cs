@@ -225,14 +225,14 @@ namespace vdRay
         private PrimitiveRender3d.DrawFlags ConvertRenderFlagsEnum(
           vdRayComponent.RenderFlagsEnum rflags)
         {
-            return (PrimitiveRender3d.DrawFlags)rflags.GetHashCode();
+            return (PrimitiveRender3d.DrawFlags)rflags;
         }
 
         private double Aspect
         {
             get
             {
-                return (double)this.RenderWidth / (double)this.RenderHeight;
+                return (double)this.RenderWidth / this.RenderHeight;
             }
         }
 
@@ -332,7 +332,7 @@ namespace vdRay
             if (wasLocked)
                 this.UnLockBitmap();
             System.Drawing.Rectangle aspectRect = vdRayComponent.GetAspectRect(this.Width, this.Height, this.m_bitmap.Width, this.m_bitmap.Height);
-            e.Graphics.DrawImage((Image)this.m_bitmap, aspectRect, new System.Drawing.Rectangle(0, 0, this.m_bitmap.Width, this.m_bitmap.Height), System.Drawing.GraphicsUnit.Pixel);
+            e.Graphics.DrawImage(this.m_bitmap, aspectRect, new System.Drawing.Rectangle(0, 0, this.m_bitmap.Width, this.m_bitmap.Height), System.Drawing.GraphicsUnit.Pixel);
             this.DrawEvlText(e.Graphics, aspectRect);
             if (!wasLocked)
                 return;
@@ -347,19 +347,19 @@ namespace vdRay
             RegistryKey controlKey = clsidKey.CreateSubKey("Control");
             controlKey.Close();
             RegistryKey miscStatusKey = clsidKey.CreateSubKey("MiscStatus");
-            miscStatusKey.SetValue("", (object)"131473");
+            miscStatusKey.SetValue("", "131473");
             RegistryKey miscStatusAspectKey = miscStatusKey.CreateSubKey("1");
-            miscStatusAspectKey.SetValue("", (object)"131473");
+            miscStatusAspectKey.SetValue("", "131473");
             miscStatusKey.Close();
             miscStatusAspectKey.Close();
             RegistryKey insertableKey = clsidKey.CreateSubKey("Insertable");
-            insertableKey.SetValue("", (object)"");
+            insertableKey.SetValue("", "");
             insertableKey.Close();
             RegistryKey toolboxBitmapKey = clsidKey.CreateSubKey("ToolboxBitmap32");
-            toolboxBitmapKey.SetValue("", (object)(VectorDraw.Serialize.Activator.GetAssemplyPath() + "\\vdraw.ocx , 208"), RegistryValueKind.String);
+            toolboxBitmapKey.SetValue("", VectorDraw.Serialize.Activator.GetAssemplyPath() + "\\vdraw.ocx , 208", RegistryValueKind.String);
             toolboxBitmapKey.Close();
             RegistryKey inprocServerKey = clsidKey.CreateSubKey("InprocServer32");
-            inprocServerKey.SetValue("", (object)(Environment.SystemDirectory + "\\mscoree.dll"));
+            inprocServerKey.SetValue("", Environment.SystemDirectory + "\\mscoree.dll");
             inprocServerKey.Close();
             RegistryKey typeLibKey = clsidKey.CreateSubKey("TypeLib");
             object[] customAttributes = typeof(vdRayComponent).Assembly.GetCustomAttributes(typeof(GuidAttribute), false);
@@ -367,13 +367,13 @@ namespace vdRay
             {
                 GuidAttribute guidAttribute = customAttributes[0] as GuidAttribute;
                 if (guidAttribute != null)
-                    typeLibKey.SetValue("", (object)guidAttribute.Value);
+                    typeLibKey.SetValue("", guidAttribute.Value);
             }
             typeLibKey.Close();
             RegistryKey versionKey = clsidKey.CreateSubKey("Version");
             Version version = t.Assembly.GetName().Version;
-            string versionText = string.Format("{0}.{1}", (object)version.Major, (object)version.Minor);
-            versionKey.SetValue("", (object)versionText);
+            string versionText = string.Format("{0}.{1}", version.Major, version.Minor);
+            versionKey.SetValue("", versionText);
             versionKey.Close();
             RegistryKey categoriesKey = clsidKey.CreateSubKey("Implemented Categories");
             categoriesKey.CreateSubKey("{40FC6ED4-2438-11CF-A3DB-080036F12502}").Close();
@@ -414,9 +414,9 @@ namespace vdRay
                 {
                     this.State = vdRayComponent.RenderState.RenderingView;
                     this.meterProgress.stop();
-                    this.meterProgress.start("Rendering View", (long)this.RenderHeight);
+                    this.meterProgress.start("Rendering View", this.RenderHeight);
                 }
-                this.meterProgress_OnProgress((object)this, (long)((int)(100.0 * y / (double)this.RenderHeight)), "Rendering View");
+                this.meterProgress_OnProgress(this, (int)(100.0 * y / this.RenderHeight), "Rendering View");
                 if (y == 0.0)
                     this.SetDefaultBitmapBackGround(System.Drawing.Color.Empty);
                 for (int index = FirstColumn; index < LastColumn; ++index)
@@ -440,13 +440,13 @@ namespace vdRay
                         if (this.State != vdRayComponent.RenderState.ReadingPov)
                         {
                             this.State = vdRayComponent.RenderState.ReadingPov;
-                            this.meterProgress.start("Reading File", (long)((double)ScreenWidth / y));
+                            this.meterProgress.start("Reading File", (long)(ScreenWidth / y));
                         }
-                        this.meterProgress_OnProgress((object)this, (long)percentage, "Reading File");
+                        this.meterProgress_OnProgress(this, percentage, "Reading File");
                         for (int column = startColumn; column < endColumn; ++column)
                         {
                             for (int row = this.RenderHeight - 8; row < this.RenderHeight - 1; ++row)
-                                this.SetPixel(column, row, (byte)0, (byte)0, (byte)byte.MaxValue);
+                                this.SetPixel(column, row, 0, 0, byte.MaxValue);
                         }
                         refreshNeeded = true;
                         this.m_percentage = percentage;
@@ -460,12 +460,12 @@ namespace vdRay
 
         private string GetSceneFilename()
         {
-            return this.KeepFiles ? "Scene.pov" : "Scene_[" + (object)Environment.TickCount + "].pov";
+            return this.KeepFiles ? "Scene.pov" : "Scene_[" + Environment.TickCount + "].pov";
         }
 
         private string GetImageName(int imageNumber)
         {
-            return "image" + imageNumber.ToString("G", (IFormatProvider)vdRayComponent.Culture) + ".tif";
+            return "image" + imageNumber.ToString("G", vdRayComponent.Culture) + ".tif";
         }
 
         private static IntPtr PovdllModule
@@ -494,7 +494,7 @@ namespace vdRay
                 this.RaiseError("LoadModuleLibrary", ex.Message);
                 return IntPtr.Zero;
             }
-            this.RaiseError("LoadModuleLibrary", string.Format(vdRayComponent.errors[vdRayComponent.ErrorMessages.errorNo.File_nonexistant], (object)filename));
+            this.RaiseError("LoadModuleLibrary", string.Format(vdRayComponent.errors[vdRayComponent.ErrorMessages.errorNo.File_nonexistant], filename));
             return IntPtr.Zero;
         }
 
@@ -522,12 +522,12 @@ namespace vdRay
             if (this.m_bitmap != null && this.m_bitmap.Width == this.RenderWidth && this.m_bitmap.Height == this.RenderHeight)
                 return;
             Bitmap bitmap = new Bitmap(this.RenderWidth, this.RenderHeight);
-            System.Drawing.Graphics graphics = System.Drawing.Graphics.FromImage((Image)bitmap);
-            graphics.FillRectangle((System.Drawing.Brush)new SolidBrush(this.BackColor), new System.Drawing.Rectangle(0, 0, this.RenderWidth, this.RenderHeight));
+            System.Drawing.Graphics graphics = System.Drawing.Graphics.FromImage(bitmap);
+            graphics.FillRectangle(new SolidBrush(this.BackColor), new System.Drawing.Rectangle(0, 0, this.RenderWidth, this.RenderHeight));
             if (this.m_bitmap != null)
             {
                 System.Drawing.Rectangle aspectRect = vdRayComponent.GetAspectRect(this.RenderWidth, this.RenderHeight, this.m_bitmap.Width, this.m_bitmap.Height);
-                graphics.DrawImage((Image)this.m_bitmap, aspectRect, new System.Drawing.Rectangle(0, 0, this.m_bitmap.Width, this.m_bitmap.Height), System.Drawing.GraphicsUnit.Pixel);
+                graphics.DrawImage(this.m_bitmap, aspectRect, new System.Drawing.Rectangle(0, 0, this.m_bitmap.Width, this.m_bitmap.Height), System.Drawing.GraphicsUnit.Pixel);
             }
             graphics.Dispose();
             if (this.m_bitmap != null)
@@ -539,17 +539,17 @@ namespace vdRay
         {
             System.Drawing.Size size = new System.Drawing.Size(TotalWidth, TotalHeight);
             System.Drawing.Rectangle rectangle = new System.Drawing.Rectangle(0, 0, size.Width, size.Height);
-            double totalAspect = (double)size.Width / (double)size.Height;
+            double totalAspect = (double)size.Width / size.Height;
             if (sourceAspect > totalAspect)
             {
                 int width = rectangle.Width;
-                rectangle.Height = Math.Min(size.Height, (int)((double)width / sourceAspect));
+                rectangle.Height = Math.Min(size.Height, (int)(width / sourceAspect));
                 rectangle.Y = (size.Height - rectangle.Height) / 2;
             }
             else
             {
                 int height = rectangle.Height;
-                rectangle.Width = Math.Min(size.Width, (int)((double)height * sourceAspect));
+                rectangle.Width = Math.Min(size.Width, (int)(height * sourceAspect));
                 rectangle.X = (size.Width - rectangle.Width) / 2;
             }
             return rectangle;
@@ -561,7 +561,7 @@ namespace vdRay
           int SourceWidth,
           int SourceHeight)
         {
-            return vdRayComponent.GetAspectRect(TotalWidth, TotalHeight, (double)SourceWidth / (double)SourceHeight);
+            return vdRayComponent.GetAspectRect(TotalWidth, TotalHeight, (double)SourceWidth / SourceHeight);
         }
 
         private unsafe void SetPixel(int x, int y, byte red, byte green, byte blue)
@@ -577,7 +577,7 @@ namespace vdRay
             pointer[redIndex] = red;
             if (this.m_bitmapBytesPerPixel != 4)
                 return;
-            pointer[redIndex + 1] = (byte)byte.MaxValue;
+            pointer[redIndex + 1] = byte.MaxValue;
         }
 
         private void SetDefaultBitmapBackGround(System.Drawing.Color fillColor)
@@ -589,9 +589,9 @@ namespace vdRay
                     if (fillColor.IsEmpty)
                     {
                         if ((x / 20 + y / 20) % 2 == 0)
-                            this.SetPixel(x, y, (byte)127, (byte)127, (byte)127);
+                            this.SetPixel(x, y, 127, 127, 127);
                         else
-                            this.SetPixel(x, y, (byte)63, (byte)63, (byte)63);
+                            this.SetPixel(x, y, 63, 63, 63);
                     }
                     else
                         this.SetPixel(x, y, fillColor.R, fillColor.G, fillColor.B);
@@ -620,7 +620,7 @@ namespace vdRay
             if (this.m_bitmapdata == null)
                 return;
             this.m_bitmap.UnlockBits(this.m_bitmapdata);
-            this.m_bitmapdata = (System.Drawing.Imaging.BitmapData)null;
+            this.m_bitmapdata = null;
             this.m_bitmapBytesPerPixel = 0;
         }
 
@@ -644,25 +644,25 @@ namespace vdRay
             {
                 if (!filename.EndsWith(".pov", StringComparison.InvariantCultureIgnoreCase))
                 {
-                    this.RaiseError("RenderFile", string.Format(vdRayComponent.errors[vdRayComponent.ErrorMessages.errorNo.File_incorrect_extension], (object)filename));
-                    return (Bitmap)null;
+                    this.RaiseError("RenderFile", string.Format(vdRayComponent.errors[vdRayComponent.ErrorMessages.errorNo.File_incorrect_extension], filename));
+                    return null;
                 }
                 if (!System.IO.File.Exists(filename))
                 {
-                    this.RaiseError("RenderFile", string.Format(vdRayComponent.errors[vdRayComponent.ErrorMessages.errorNo.File_nonexistant], (object)filename));
-                    return (Bitmap)null;
+                    this.RaiseError("RenderFile", string.Format(vdRayComponent.errors[vdRayComponent.ErrorMessages.errorNo.File_nonexistant], filename));
+                    return null;
                 }
                 IntPtr povdllModule = this.GetPovdllModule();
                 if (povdllModule == IntPtr.Zero)
-                    return (Bitmap)null;
+                    return null;
                 else
                 {
                     string lpProcName = "RenderFile";
                     IntPtr procAddress = Kernel32.GetProcAddress(povdllModule, lpProcName);
                     if (procAddress == IntPtr.Zero)
                     {
-                        this.RaiseError("RenderFile", string.Format(vdRayComponent.errors[vdRayComponent.ErrorMessages.errorNo.Library_method_nonexistant], (object)lpProcName));
-                        return (Bitmap)null;
+                        this.RaiseError("RenderFile", string.Format(vdRayComponent.errors[vdRayComponent.ErrorMessages.errorNo.Library_method_nonexistant], lpProcName));
+                        return null;
                     }
                     vdRayComponent.RenderFileMethod renderFileMethod = (vdRayComponent.RenderFileMethod)Marshal.GetDelegateForFunctionPointer(procAddress, typeof(vdRayComponent.RenderFileMethod));
                     bool rendered = false;
@@ -687,7 +687,7 @@ namespace vdRay
                         else
                             this.RaiseError("RenderFile", vdRayComponent.errors[vdRayComponent.ErrorMessages.errorNo.Bitmap_not_24_32_BPP]);
                         if (this.mFilledRow != this.RenderHeight - 1)
-                            this.RaiseError("RenderFile", string.Format(vdRayComponent.errors[vdRayComponent.ErrorMessages.errorNo.Less_filled_rows_than_height], (object)this.mFilledRow.ToString(), (object)(this.RenderHeight - 1).ToString()));
+                            this.RaiseError("RenderFile", string.Format(vdRayComponent.errors[vdRayComponent.ErrorMessages.errorNo.Less_filled_rows_than_height], this.mFilledRow.ToString(), (this.RenderHeight - 1).ToString()));
                     }
                     catch (Exception ex)
                     {
@@ -700,12 +700,12 @@ namespace vdRay
                     this.State = vdRayComponent.RenderState.Idle;
                     this.UnLockBitmap();
                     this.Play();
-                    Bitmap result = (Bitmap)null;
+                    Bitmap result = null;
                     if (rendered)
                     {
                         this.RefreshGraphics(false);
-                        result = new Bitmap((Image)this.m_bitmap);
-                        System.Drawing.Graphics graphics = System.Drawing.Graphics.FromImage((Image)result);
+                        result = new Bitmap(this.m_bitmap);
+                        System.Drawing.Graphics graphics = System.Drawing.Graphics.FromImage(result);
                         this.DrawEvlText(graphics, new System.Drawing.Rectangle(0, 0, result.Width, result.Height));
                         graphics.Dispose();
                     }
@@ -745,10 +745,10 @@ namespace vdRay
             this.m_file.Write("          interpolate 2\n");
             this.m_file.Write("      }\n");
             this.m_file.Write("matrix < \n");
-            this.m_file.Write("        " + matrix.A00.ToString("G", (IFormatProvider)vdRayComponent.Culture) + ", " + matrix.A02.ToString("G", (IFormatProvider)vdRayComponent.Culture) + ", " + matrix.A01.ToString("G", (IFormatProvider)vdRayComponent.Culture) + ",\n");
-            this.m_file.Write("        " + matrix.A10.ToString("G", (IFormatProvider)vdRayComponent.Culture) + ", " + matrix.A12.ToString("G", (IFormatProvider)vdRayComponent.Culture) + ", " + matrix.A11.ToString("G", (IFormatProvider)vdRayComponent.Culture) + ",\n");
-            this.m_file.Write("        " + matrix.A20.ToString("G", (IFormatProvider)vdRayComponent.Culture) + ", " + matrix.A22.ToString("G", (IFormatProvider)vdRayComponent.Culture) + ", " + matrix.A21.ToString("G", (IFormatProvider)vdRayComponent.Culture) + ",\n");
-            this.m_file.Write("        " + matrix.A30.ToString("G", (IFormatProvider)vdRayComponent.Culture) + ", " + matrix.A32.ToString("G", (IFormatProvider)vdRayComponent.Culture) + ", " + matrix.A31.ToString("G", (IFormatProvider)vdRayComponent.Culture) + ">\n");
+            this.m_file.Write("        " + matrix.A00.ToString("G", vdRayComponent.Culture) + ", " + matrix.A02.ToString("G", vdRayComponent.Culture) + ", " + matrix.A01.ToString("G", vdRayComponent.Culture) + ",\n");
+            this.m_file.Write("        " + matrix.A10.ToString("G", vdRayComponent.Culture) + ", " + matrix.A12.ToString("G", vdRayComponent.Culture) + ", " + matrix.A11.ToString("G", vdRayComponent.Culture) + ",\n");
+            this.m_file.Write("        " + matrix.A20.ToString("G", vdRayComponent.Culture) + ", " + matrix.A22.ToString("G", vdRayComponent.Culture) + ", " + matrix.A21.ToString("G", vdRayComponent.Culture) + ",\n");
+            this.m_file.Write("        " + matrix.A30.ToString("G", vdRayComponent.Culture) + ", " + matrix.A32.ToString("G", vdRayComponent.Culture) + ", " + matrix.A31.ToString("G", vdRayComponent.Culture) + ">\n");
             this.m_file.Write("  } \n");
             this.m_file.Write("}\n");
             this.m_file.Write("\n");
@@ -773,11 +773,11 @@ namespace vdRay
                 this.meterProgress.Clear();
                 this.State = vdRayComponent.RenderState.Idle;
                 this.RaiseError("ExportToFile", ex.Message);
-                return (string[])null;
+                return null;
             }
             this.State = vdRayComponent.RenderState.Idle;
             if (primitivesRender == null)
-                return (string[])null;
+                return null;
             gPoint cameraPosition = pointview.CameraPosition;
             gPoint gpoint = pointview.CameraPosition + (gPoint)pointview.TargetDirection;
             double twistAngle = pointview.TwistAngle;
@@ -787,35 +787,35 @@ namespace vdRay
             {
                 if (!System.IO.Directory.Exists(outputFolder))
                 {
-                    this.RaiseError("ExportToFile", string.Format(vdRayComponent.errors[vdRayComponent.ErrorMessages.errorNo.Output_folder_nonexist], (object)outputFolder));
-                    return (string[])null;
+                    this.RaiseError("ExportToFile", string.Format(vdRayComponent.errors[vdRayComponent.ErrorMessages.errorNo.Output_folder_nonexist], outputFolder));
+                    return null;
                 }
                 if (!filename.EndsWith(".pov", StringComparison.InvariantCultureIgnoreCase))
                 {
-                    this.RaiseError("ExportToFile", string.Format(vdRayComponent.errors[vdRayComponent.ErrorMessages.errorNo.File_incorrect_extension], (object)filename));
-                    return (string[])null;
+                    this.RaiseError("ExportToFile", string.Format(vdRayComponent.errors[vdRayComponent.ErrorMessages.errorNo.File_incorrect_extension], filename));
+                    return null;
                 }
             }
             catch (Exception ex)
             {
                 this.State = vdRayComponent.RenderState.Idle;
                 this.RaiseError("ExportToFile", ex.Message);
-                return (string[])null;
+                return null;
             }
             if (rprops == null)
             {
                 this.RaiseError("ExportToFile", vdRayComponent.errors[vdRayComponent.ErrorMessages.errorNo.Rprops_null]);
-                return (string[])null;
+                return null;
             }
             if (this.RenderWidth <= 0)
             {
-                this.RaiseError("ExportToFile", string.Format(vdRayComponent.errors[vdRayComponent.ErrorMessages.errorNo.Renderwidth_0], (object)this.RenderWidth.ToString()));
-                return (string[])null;
+                this.RaiseError("ExportToFile", string.Format(vdRayComponent.errors[vdRayComponent.ErrorMessages.errorNo.Renderwidth_0], this.RenderWidth.ToString()));
+                return null;
             }
             if (this.RenderHeight <= 0)
             {
-                this.RaiseError("ExportToFile", string.Format(vdRayComponent.errors[vdRayComponent.ErrorMessages.errorNo.Renderheight_0], (object)this.RenderHeight.ToString()));
-                return (string[])null;
+                this.RaiseError("ExportToFile", string.Format(vdRayComponent.errors[vdRayComponent.ErrorMessages.errorNo.Renderheight_0], this.RenderHeight.ToString()));
+                return null;
             }
             outputFolder = outputFolder.TrimEnd(System.IO.Path.DirectorySeparatorChar) + System.IO.Path.DirectorySeparatorChar;
             Planes planes = new Planes();
@@ -846,7 +846,7 @@ namespace vdRay
                     }
                 }
                 System.Collections.Generic.Dictionary<int, string> dictionary = new System.Collections.Generic.Dictionary<int, string>();
-                this.meterProgress.start("Creating Images", (long)rprops.Primitives.items.Count);
+                this.meterProgress.start("Creating Images", rprops.Primitives.items.Count);
                 foreach (PrimitiveRender3d.PenStylePrimitiveObjects penStylePrimitiveObjects in rprops.Primitives.items)
                 {
                     ImageBind materialImage = penStylePrimitiveObjects.penstyle.MaterialImage;
@@ -864,7 +864,7 @@ namespace vdRay
                     this.meterProgress.Progress();
                 }
                 this.meterProgress.stop();
-                this.meterProgress.start("Creating primitives", (long)rprops.Primitives.items.Count);
+                this.meterProgress.start("Creating primitives", rprops.Primitives.items.Count);
                 foreach (PrimitiveRender3d.PenStylePrimitiveObjects penStylePrimitiveObjects in rprops.Primitives.items)
                 {
                     ImageBind materialImage = penStylePrimitiveObjects.penstyle.MaterialImage;
@@ -874,7 +874,7 @@ namespace vdRay
                         dictionary.TryGetValue(materialImage.Id, out imageFilename);
                     int triangleCount = 0;
                     Material material = new Material(penStylePrimitiveObjects.penstyle.color, penStylePrimitiveObjects.penstyle.Transparency, penStylePrimitiveObjects.penstyle.Transmit, penStylePrimitiveObjects.penstyle.Ambient, penStylePrimitiveObjects.penstyle.Diffuse, penStylePrimitiveObjects.penstyle.Specular, penStylePrimitiveObjects.penstyle.Roughness, penStylePrimitiveObjects.penstyle.Metallic, penStylePrimitiveObjects.penstyle.Reflection, penStylePrimitiveObjects.penstyle.Refraction, isImageRepeated, imageFilename);
-                    this.meterProgress.start("", (long)(penStylePrimitiveObjects.items.Count * 3));
+                    this.meterProgress.start("", penStylePrimitiveObjects.items.Count * 3);
                     foreach (PrimitiveRender3d.Primitive primitive in penStylePrimitiveObjects.items)
                     {
                         if (primitive is PrimitiveRender3d.TRIANGLE)
@@ -909,7 +909,7 @@ namespace vdRay
                         if (primitive is PrimitiveRender3d.POLYLINE)
                         {
                             PrimitiveRender3d.POLYLINE polyline = primitive as PrimitiveRender3d.POLYLINE;
-                            this.AddPolyline(polyline.pts, polyline.radius, penStylePrimitiveObjects.penstyle.color, (VectorDraw.Geometry.Matrix)null);
+                            this.AddPolyline(polyline.pts, polyline.radius, penStylePrimitiveObjects.penstyle.color, null);
                         }
                         this.meterProgress.Progress();
                     }
@@ -926,16 +926,16 @@ namespace vdRay
                 this.m_file.Flush();
                 this.m_file.Close();
                 this.m_file.Dispose();
-                this.m_file = (System.IO.StreamWriter)null;
+                this.m_file = null;
                 System.IO.File.Delete(filename);
                 this.RaiseError("ExportToFile", ex.Message);
-                return (string[])null;
+                return null;
             }
             this.State = vdRayComponent.RenderState.Idle;
             this.m_file.Flush();
             this.m_file.Close();
             this.m_file.Dispose();
-            this.m_file = (System.IO.StreamWriter)null;
+            this.m_file = null;
             return stringList.ToArray();
         }
 
@@ -947,7 +947,7 @@ namespace vdRay
         {
             this.Play();
             bool keepFiles = this.KeepFiles;
-            System.Drawing.Bitmap bitmap = (System.Drawing.Bitmap)null;
+            System.Drawing.Bitmap bitmap = null;
             if (this.RenderWidth > 0 && this.RenderHeight > 0)
             {
                 string tempPath = System.IO.Path.GetTempPath();
@@ -1019,10 +1019,10 @@ namespace vdRay
         private vdPointView PointViewFromDocumentModel(ref bool isperspective)
         {
             if (this.Document == null)
-                return (vdPointView)null;
+                return null;
             vdView vdView = new vdView(this.Document.Model, "none");
             Matrix wcs2ucs = vdView.ViewWorldToViewMatrix;
-            wcs2ucs.TranslateMatrix(vdView.ViewCenter * (0.0 - 1.0));
+            wcs2ucs.TranslateMatrix(vdView.ViewCenter * -1.0);
             isperspective = this.Document.Model.PerspectiveMod == vdRender.VdConstPerspectiveMod.PerspectON;
             double eyeNear;
             double eyeFar;
@@ -1041,7 +1041,7 @@ namespace vdRay
                 catch (Exception ex)
                 {
                     this.RaiseError("PointViewFromDocumentModel", ex.Message);
-                    return (vdPointView)null;
+                    return null;
                 }
                 Box box = new Box(primitives.extents);
                 box.TransformBy(wcs2ucs);
@@ -1468,7 +1468,7 @@ namespace vdRay
 
         public void Regen()
         {
-            this.mPrimitives = (PrimitiveRender3d.PrimitivesRender)null;
+            this.mPrimitives = null;
         }
 
         /// <summary>
@@ -1482,11 +1482,11 @@ namespace vdRay
             if (inputParams == null)
             {
                 if (this.Document == null)
-                    return (object)null;
+                    return null;
                 bool isperspective = true;
                 vdPointView pointView = this.PointViewFromDocumentModel(ref isperspective);
                 if (pointView == null)
-                    return (object)null;
+                    return null;
                 double savedFocalLength = this.FocalLength;
                 double savedLensAngle = this.LensAngle;
                 this.FocalLength = this.Document.Model.FocalLength;
@@ -1494,14 +1494,14 @@ namespace vdRay
                 Bitmap bitmap = this.RenderPrimitives(isperspective, pointView, this.Document.Model.ViewSize, this.Document.FileName);
                 this.FocalLength = savedFocalLength;
                 this.LensAngle = savedLensAngle;
-                return (object)bitmap;
+                return bitmap;
             }
             else if (inputParams is string)
-                return (object)this.RenderFile((string)inputParams);
-            else if (inputParams is Array && ((Array)inputParams).Length == 2 && (((object[])inputParams)[0].Equals((object)"export") && ((object[])inputParams)[1] is string))
+                return this.RenderFile((string)inputParams);
+            else if (inputParams is Array && ((Array)inputParams).Length == 2 && (((object[])inputParams)[0].Equals("export") && ((object[])inputParams)[1] is string))
             {
                 if (this.Document == null)
-                    return (object)null;
+                    return null;
                 string path = (string)((object[])inputParams)[1];
                 string fileNameWithoutExtension;
                 string directoryName;
@@ -1522,7 +1522,7 @@ namespace vdRay
                     saveFileDialog.InitialDirectory = System.Environment.GetFolderPath(System.Environment.SpecialFolder.DesktopDirectory);
                     saveFileDialog.FileName = "Scene";
                     if (saveFileDialog.ShowDialog() != DialogResult.OK)
-                        return (object)null;
+                        return null;
                     directoryName = System.IO.Path.GetDirectoryName(saveFileDialog.FileName);
                     fileNameWithoutExtension = System.IO.Path.GetFileNameWithoutExtension(saveFileDialog.FileName);
                 }
@@ -1530,7 +1530,7 @@ namespace vdRay
                 bool isperspective = true;
                 vdPointView pointView = this.PointViewFromDocumentModel(ref isperspective);
                 if (pointView == null)
-                    return (object)null;
+                    return null;
                 double savedFocalLength = this.FocalLength;
                 double savedLensAngle = this.LensAngle;
                 this.FocalLength = this.Document.Model.FocalLength;
@@ -1538,10 +1538,10 @@ namespace vdRay
                 string[] createdFiles = this.ExportToFile(directoryName, filename, isperspective, pointView, this.Document.Model.ViewSize);
                 this.FocalLength = savedFocalLength;
                 this.LensAngle = savedLensAngle;
-                return (object)createdFiles;
+                return createdFiles;
             }
             else
-                return (object)null;
+                return null;
         }
 
         /// <summary>
@@ -1553,7 +1553,7 @@ namespace vdRay
         public object RenderOrthographic(vdPointView pointview, double ViewSize)
         {
             this.Play();
-            return (object)this.RenderPrimitives(false, pointview, ViewSize, this.Document != null ? this.Document.FileName : (string)null);
+            return this.RenderPrimitives(false, pointview, ViewSize, this.Document != null ? this.Document.FileName : null);
         }
 
         /// <summary>
@@ -1564,7 +1564,7 @@ namespace vdRay
         public object Render(vdPointView pointview)
         {
             this.Play();
-            return (object)this.RenderPrimitives(true, pointview, 1.0, this.Document != null ? this.Document.FileName : (string)null);
+            return this.RenderPrimitives(true, pointview, 1.0, this.Document != null ? this.Document.FileName : null);
         }
 
         private void PauseStopParse()
@@ -1583,7 +1583,7 @@ namespace vdRay
             if (this.FreezeEvents)
                 return;
             if (this.OnProgressStop != null)
-                this.OnProgressStop((object)this, jobDescription);
+                this.OnProgressStop(this, jobDescription);
         }
 
         private void meterProgress_OnProgressStart(object sender, string jobDescription, long meterLimit)
@@ -1591,7 +1591,7 @@ namespace vdRay
             if (this.FreezeEvents)
                 return;
             if (this.OnProgressStart != null)
-                this.OnProgressStart((object)this, jobDescription, (int)meterLimit);
+                this.OnProgressStart(this, jobDescription, (int)meterLimit);
         }
 
         private void meterProgress_OnProgress(object sender, long percent, string jobDescription)
@@ -1600,14 +1600,14 @@ namespace vdRay
             if (this.FreezeEvents)
                 return;
             if (this.OnProgress != null)
-                this.OnProgress((object)this, (int)percent, jobDescription);
+                this.OnProgress(this, (int)percent, jobDescription);
         }
 
         private void RaiseError(string Membername, string errormessage)
         {
             if (this.OnError == null)
                 return;
-            this.OnError((object)this, Membername, errormessage);
+            this.OnError(this, Membername, errormessage);
         }
 
         private void RefreshGraphics(bool checkFreezeEvents)
@@ -1625,7 +1625,7 @@ namespace vdRay
                 Bitmap bmp = this.ModiFyBitmapWithEval(this.m_bitmap);
                 if (bmp != null)
                     parameters.UpdateBitmap(bmp);
-                this.OnRefresh((object)this, parameters);
+                this.OnRefresh(this, parameters);
                 if (bmp != null)
                     bmp.Dispose();
             }
@@ -1650,9 +1650,9 @@ namespace vdRay
         {
             vdRayComponent.RefreshFrameParams parameters = new vdRayComponent.RefreshFrameParams(bmp, TotalFrames, frameIndex);
             this.m_bitmap.Dispose();
-            this.m_bitmap = new Bitmap((Image)bmp);
+            this.m_bitmap = new Bitmap(bmp);
             if (!this.FreezeEvents && this.OnNextFrame != null)
-                this.OnNextFrame((object)this, parameters);
+                this.OnNextFrame(this, parameters);
             this.meterProgress.Progress();
             if (parameters.Cancel)
                 return parameters.Cancel;
@@ -1662,7 +1662,7 @@ namespace vdRay
                 {
                     System.Drawing.Graphics graphics = this.CreateGraphics();
                     System.Drawing.Rectangle aspectRect = vdRayComponent.GetAspectRect(this.Width, this.Height, bmp.Width, bmp.Height);
-                    graphics.DrawImage((Image)bmp, aspectRect, new System.Drawing.Rectangle(0, 0, bmp.Width, bmp.Height), System.Drawing.GraphicsUnit.Pixel);
+                    graphics.DrawImage(bmp, aspectRect, new System.Drawing.Rectangle(0, 0, bmp.Width, bmp.Height), System.Drawing.GraphicsUnit.Pixel);
                     graphics.Dispose();
                 }
             }
@@ -1680,12 +1680,12 @@ namespace vdRay
                 this.UnInitDocumentEvents();
                 if (this.components != null)
                     this.components.Dispose();
-                this.components = (System.ComponentModel.IContainer)null;
+                this.components = null;
                 if (this.license != null)
                     this.license.Dispose();
                 this.license = (System.ComponentModel.License)null;
                 this.Stop();
-                this.mDocument = (vdDocument)null;
+                this.mDocument = null;
             }
             base.Dispose(disposing);
         }
@@ -1703,8 +1703,8 @@ namespace vdRay
             if (this.m_file == null)
                 return false;
             System.Globalization.CultureInfo culture = vdRayComponent.Culture;
-            double factor = (double)intensity / 255.0;
-            string colorText = "    color <" + (factor * ((double)color.R / 255.0)).ToString("G", culture) + ", " + (factor * ((double)color.G / 255.0)).ToString("G", culture) + ", " + (factor * ((double)color.B / 255.0)).ToString("G", culture) + ">\n";
+            double factor = intensity / 255.0;
+            string colorText = "    color <" + (factor * (color.R / 255.0)).ToString("G", culture) + ", " + (factor * (color.G / 255.0)).ToString("G", culture) + ", " + (factor * (color.B / 255.0)).ToString("G", culture) + ">\n";
             string positionText = "    <" + position.x.ToString("G", culture) + ", " + position.y.ToString("G", culture) + ", " + position.z.ToString("G", culture) + ">\n";
             string pointAtText = "    point_at <" + target.x.ToString("G", culture) + ", " + target.y.ToString("G", culture) + ", " + target.z.ToString("G", culture) + ">\n";
             string radiusText = "    radius " + (spotAngle - spotFallOff).ToString("G", culture) + "\n";
@@ -1919,7 +1919,7 @@ namespace vdRay
 
         internal static double Double(byte c)
         {
-            return (double)c / 255.0;
+            return c / 255.0;
         }
 
         internal bool AddPoint(gPoint _position, double radius, System.Drawing.Color color, VectorDraw.Geometry.Matrix object2view)
@@ -2123,8 +2123,8 @@ namespace vdRay
                 string header = "";
                 foreach (string declare in declares)
                     header = header + declare + "\n";
-                System.IO.StreamWriter writer = new System.IO.StreamWriter((System.IO.Stream)tempStream);
-                reader = new System.IO.StreamReader((System.IO.Stream)System.IO.File.Open(filename, System.IO.FileMode.Open));
+                System.IO.StreamWriter writer = new System.IO.StreamWriter(tempStream);
+                reader = new System.IO.StreamReader(System.IO.File.Open(filename, System.IO.FileMode.Open));
                 writer.Write(header);
                 writer.Flush();
                 int lineIndex = 0;
@@ -2287,8 +2287,8 @@ namespace vdRay
         private static void DisableBlending()
         {
             OpenGLImports.glDisable(OpenGLImports.GLCap.GL_BLEND);
-            OpenGLImports.glDepthMask((byte)1);
-            OpenGLImports.glColorMask((byte)1, (byte)1, (byte)1, (byte)0);
+            OpenGLImports.glDepthMask(1);
+            OpenGLImports.glColorMask(1, 1, 1, 0);
             OpenGLImports.glDepthFunc(OpenGLImports.ComparisonFunction.GL_LEQUAL);
         }
 
@@ -2297,14 +2297,14 @@ namespace vdRay
             if (isFront)
             {
                 OpenGLImports.glDisable(OpenGLImports.GLCap.GL_BLEND);
-                OpenGLImports.glDepthMask((byte)1);
-                OpenGLImports.glColorMask((byte)0, (byte)0, (byte)0, (byte)0);
+                OpenGLImports.glDepthMask(1);
+                OpenGLImports.glColorMask(0, 0, 0, 0);
                 OpenGLImports.glDepthFunc(OpenGLImports.ComparisonFunction.GL_LEQUAL);
                 return;
             }
             OpenGLImports.glEnable(OpenGLImports.GLCap.GL_BLEND);
-            OpenGLImports.glDepthMask((byte)0);
-            OpenGLImports.glColorMask((byte)1, (byte)1, (byte)1, (byte)0);
+            OpenGLImports.glDepthMask(0);
+            OpenGLImports.glColorMask(1, 1, 1, 0);
             OpenGLImports.glDepthFunc(OpenGLImports.ComparisonFunction.GL_EQUAL);
         }
 
@@ -2388,7 +2388,7 @@ namespace vdRay
                 else
                     OpenGLImports.glDisable(OpenGLImports.GLCap.GL_TEXTURE_2D);
                 if (item.penstyle.MaterialImage != null)
-                    OpenGLImports.glColor4ub((byte)255, (byte)255, (byte)255, item.penstyle.alpha);
+                    OpenGLImports.glColor4ub(255, 255, 255, item.penstyle.alpha);
                 else
                     OpenGLImports.glColor4ub(item.penstyle.red, item.penstyle.green, item.penstyle.blue, item.penstyle.alpha);
                 if (IsBlending || item.penstyle.alpha >= 255)
@@ -2433,7 +2433,7 @@ namespace vdRay
                 OpenGLImports.LightName lightName = (OpenGLImports.LightName)((int)OpenGLImports.LightName.GL_LIGHT0 + index);
                 gPoint position = light.getPosition(world2view, -nearPlane, -farPlane);
                 VectorDraw.Geometry.Vector direction = light.getDirection(world2view);
-                float factor = (float)light.IntensityValue / 255f;
+                float factor = light.IntensityValue / 255f;
                 OpenGLImports.glLightfv(lightName, OpenGLImports.LightParameter.GL_DIFFUSE, new float[] { factor * light.color.R / 255f, factor * light.color.G / 255f, factor * light.color.B / 255f, 1f });
                 if (light.type == VectorDraw.Professional.vdFigures.LightType.Distant)
                     OpenGLImports.glLightfv(lightName, OpenGLImports.LightParameter.GL_POSITION, new float[] { (float)-direction.x, (float)-direction.y, (float)-direction.z, 0f });
@@ -2484,8 +2484,8 @@ namespace vdRay
             OpenGLImports.glDisable(OpenGLImports.GLCap.GL_BLEND);
             OpenGLImports.glDisable(OpenGLImports.GLCap.GL_ALPHA_TEST);
             OpenGLImports.glAlphaFunc(OpenGLImports.ComparisonFunction.GL_ALWAYS, 0f);
-            OpenGLImports.glColorMask((byte)1, (byte)1, (byte)1, (byte)0);
-            OpenGLImports.glDepthMask((byte)1);
+            OpenGLImports.glColorMask(1, 1, 1, 0);
+            OpenGLImports.glDepthMask(1);
             OpenGLImports.glDepthFunc(OpenGLImports.ComparisonFunction.GL_LEQUAL);
             OpenGLImports.glDisable(OpenGLImports.GLCap.GL_AUTO_NORMAL);
             OpenGLImports.glHint(OpenGLImports.HintTarget.GL_PERSPECTIVE_CORRECTION_HINT, OpenGLImports.HintMode.GL_FASTEST);
@@ -2508,7 +2508,7 @@ namespace vdRay
             }
             rprops.NumPrimitives();
             Bitmap bitmap = new Bitmap(ImageWidth, ImageHeight);
-            System.Drawing.Graphics graphics = System.Drawing.Graphics.FromImage((Image)bitmap);
+            System.Drawing.Graphics graphics = System.Drawing.Graphics.FromImage(bitmap);
             IntPtr hdc = graphics.GetHdc();
             OpenGLImports.PIXELFORMATDESCRIPTOR.DefaultBitmapPixelFormat = OpenGLImports.PIXELFORMATDESCRIPTOR.ChoosePixelFormat(hdc, OpenGLImports.PIXELFORMATDESCRIPTOR.DefaultBitmapPixelFormat, OpenGLImports.PIXELFORMATDESCRIPTOR.DefaultFormatSearchOrder);
             IntPtr glContext = OpenGLImports.wglCreateContext(hdc);
@@ -2571,9 +2571,9 @@ namespace vdRay
                 }
                 OpenGLImports.glMatrixMode(OpenGLImports.MatrixMode.GL_MODELVIEW);
                 System.Drawing.Color background = rprops.Primitives.palette.Background;
-                OpenGLImports.glClearColor((float)background.R / 255f, (float)background.G / 255f, (float)background.B / 255f, 0f);
+                OpenGLImports.glClearColor(background.R / 255f, background.G / 255f, background.B / 255f, 0f);
                 OpenGLImports.glClear(OpenGLImports.ClearMask.GL_COLOR_BUFFER_BIT | OpenGLImports.ClearMask.GL_DEPTH_BUFFER_BIT);
-                OpenGLImports.glColor4ub((byte)255, (byte)255, (byte)255, (byte)255);
+                OpenGLImports.glColor4ub(255, 255, 255, 255);
                 OpenGLImports.glMatrixMode(OpenGLImports.MatrixMode.GL_MODELVIEW);
                 OpenGLImports.glLoadIdentity();
                 OpenGLImports.glLoadMatrixd(OpenGLImports.GetGLMatrix(world2view));
@@ -2655,7 +2655,7 @@ namespace vdRay
                 video.SaveHeader(stream);
                 VectorDraw.Render.PrimitivesExport.RenderProperties rprops = new VectorDraw.Render.PrimitivesExport.RenderProperties(primitives, true, this.FocalLength, this.LensAngle, 1.0, this.Aspect, 0.0, new gPoint(0.0, 0.0, 1.0), new gPoint(0.0, 0.0, 0.0));
                 this.ReallocCurrentBitmap();
-                this.meterProgress.start("Video creation", (long)pointViews.Count);
+                this.meterProgress.start("Video creation", pointViews.Count);
                 if (testVideo)
                 {
                     try
@@ -2758,7 +2758,7 @@ namespace vdRay
                 frameInterval = 1000.0 / frameRate;
             DateTime frameStart;
             TimeSpan elapsed;
-            this.meterProgress.start("Playing Video", (long)Video.FrameNum);
+            this.meterProgress.start("Playing Video", Video.FrameNum);
             Bitmap background = new Bitmap(this.Width, this.Height);
             System.Drawing.Graphics graphics = this.CreateGraphics();
             for (int x = 0; x < this.Width; ++x)
@@ -2766,7 +2766,7 @@ namespace vdRay
                 for (int y = 0; y < this.Height; ++y)
                     background.SetPixel(x, y, this.BackColor);
             }
-            graphics.DrawImage((Image)background, new System.Drawing.Point(0, 0));
+            graphics.DrawImage(background, new System.Drawing.Point(0, 0));
             graphics.Dispose();
             this.State = vdRayComponent.RenderState.PlayingVideo;
             for (int index = 0; index < Video.FrameNum; ++index)

@@ -172,7 +172,7 @@ namespace vdRay
                 if (ManagedObj == null) return IntPtr.Zero;
                 if (ManagedObj is System.Drawing.Bitmap)
                 {
-                    return Marshal.GetIDispatchForObject(PictureConvertor.BitmapToIPictureDisp(ManagedObj as System.Drawing.Bitmap)); ;
+                    return Marshal.GetIDispatchForObject(PictureConvertor.BitmapToIPictureDisp(ManagedObj as System.Drawing.Bitmap));
                 }
                 else return IntPtr.Zero;
             }
