@@ -442,7 +442,7 @@ namespace vdRay
 					this.adc_bailout=0.005;
 					break;
 				case RadiosityPredefined.OutdoorHQ:
-					this.pretrace_start=0.08;
+					this.pretrace_start=c_pretrace_start;
 					this.pretrace_end=0.004;
 					this.count=500;
 					this.nearest_count=7;

@@ -175,13 +175,13 @@ namespace vdRay
         private vdDocument mDocument;
         private int mRenderWidth;
         private int mRenderHeight;
-        private bool mIsAntialiasing = true;
-        private int mAntialiasDepth = 3;
-        private double mAntialiasThreshold = 0.3;
-        private double mFocalLength = 0.05;
-        private double mLensAngle = 60;
-        private bool mAutoFitBitmap = true;
-        private bool mAutoRegen = true;
+        private bool mIsAntialiasing = cIsAntialiasing;
+        private int mAntialiasDepth = cAntialiasDepth;
+        private double mAntialiasThreshold = cAntialiasThreshold;
+        private double mFocalLength = cFocalLength;
+        private double mLensAngle = cLensAngle;
+        private bool mAutoFitBitmap = cAutoFitBitmap;
+        private bool mAutoRegen = cAutoRegen;
         private bool mFreezeEvents;
         private bool mFreezeRefreshEvents;
 
@@ -1165,7 +1165,7 @@ namespace vdRay
 
         [Category("VectorDraw")]
         [Description("Width of Bitmap that will be created.")]
-        [DefaultValue(0)]
+        [DefaultValue(cRenderWidth)]
         public int RenderWidth
         {
             get
@@ -1182,7 +1182,7 @@ namespace vdRay
 
         [Category("VectorDraw")]
         [Description("Height of Bitmap that will be created.")]
-        [DefaultValue(0)]
+        [DefaultValue(cRenderHeight)]
         public int RenderHeight
         {
             get
@@ -1197,7 +1197,7 @@ namespace vdRay
             }
         }
 
-        [DefaultValue(true)]
+        [DefaultValue(cAutoFitBitmap)]
         [Category("VectorDraw")]
         [Description("If true, the component's Width and Height will be used as RenderWidht and RenderHeight.")]
         public bool AutoFitBitmap
@@ -1225,7 +1225,7 @@ namespace vdRay
             }
         }
 
-        [DefaultValue(true)]
+        [DefaultValue(cIsAntialiasing)]
         [Category("VectorDraw")]
         [Description("Whether or not the render will use an Antialiasing algorithm.")]
         public bool Antialiasing
@@ -1242,7 +1242,7 @@ namespace vdRay
 
         [Category("VectorDraw")]
         [Description("The depth of the Antialiasing of the object.")]
-        [DefaultValue(3)]
+        [DefaultValue(cAntialiasDepth)]
         public int AntialiasDepth
         {
             get
@@ -1255,7 +1255,7 @@ namespace vdRay
             }
         }
 
-        [DefaultValue(0.3)]
+        [DefaultValue(cAntialiasThreshold)]
         [Category("VectorDraw")]
         [Description("The Threshold (limit) of the Antialiasing.")]
         public double AntialiasThreshold
@@ -1271,7 +1271,7 @@ namespace vdRay
         }
 
         [Description("Whether or not, the temporary files used for the rendering will be deleted.")]
-        [DefaultValue(false)]
+        [DefaultValue(cKeepFiles)]
         [Category("VectorDraw")]
         public bool KeepFiles
         {
@@ -1287,7 +1287,7 @@ namespace vdRay
 
         [Category("VectorDraw")]
         [Description("The flags defining if Text and Lines will be included in the rendering.")]
-        [DefaultValue(vdRayComponent.RenderFlagsEnum.None)]
+        [DefaultValue(cRenderFlags)]
         public vdRayComponent.RenderFlagsEnum RenderFlags
         {
             get
@@ -1330,7 +1330,7 @@ namespace vdRay
         }
 
         [Description("Automatically call the Regen method whenever needed")]
-        [DefaultValue(true)]
+        [DefaultValue(cAutoRegen)]
         [Category("VectorDraw")]
         public bool AutoRegen
         {
@@ -1346,7 +1346,7 @@ namespace vdRay
 
         [Category("VectorDraw")]
         [Description("Freeze all events of the component")]
-        [DefaultValue(false)]
+        [DefaultValue(cFreezeEvents)]
         public bool FreezeEvents
         {
             get
@@ -1361,7 +1361,7 @@ namespace vdRay
 
         [Description("Freeze all events that cause the component to redraw itself")]
         [Category("VectorDraw")]
-        [DefaultValue(false)]
+        [DefaultValue(cFreezeRefreshEvents)]
         public bool FreezeRefreshEvents
         {
             get
@@ -1408,7 +1408,7 @@ namespace vdRay
 
         [Category("VectorDraw")]
         [Description("How the sky image will be displayed on your scene")]
-        [DefaultValue(vdRayComponent.SkyImageTypeEnum.SphericalSingle)]
+        [DefaultValue(cSkyImageType)]
         public vdRayComponent.SkyImageTypeEnum SkyImageType
         {
             get
@@ -1421,7 +1421,7 @@ namespace vdRay
             }
         }
 
-        [DefaultValue(0.0)]
+        [DefaultValue(cSkyTwist)]
         [Description("Twist angle of sky")]
         [Category("VectorDraw")]
         public double SkyTwist

@@ -409,7 +409,7 @@ namespace vdRay
 		}
 		public void SetTypeAndMembers(MaterialType type)
 		{
-			if ((int) type < 8)
+			if (type < MaterialType.Max)
 			{
 				m_type = type;
 				switch (type)
