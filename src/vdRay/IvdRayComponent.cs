@@ -161,7 +161,7 @@ namespace vdRay
         object RenderDocumentModel(object inputParams);
 
         /// <summary>
-        /// Ортогонално изглед на файл.
+        /// Generate an orthographic image using the given camera point view.
         /// </summary>
         [return: MarshalAs(UnmanagedType.CustomMarshaler, MarshalTypeRef = typeof(PictureConvertor.BitmapToPictureMarshaler))]
         object RenderOrthographic(vdPointView pointview, double ViewSize);

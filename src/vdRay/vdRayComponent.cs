@@ -542,14 +542,12 @@ namespace vdRay
             double totalAspect = (double)size.Width / size.Height;
             if (sourceAspect > totalAspect)
             {
-                int width = rectangle.Width;
-                rectangle.Height = Math.Min(size.Height, (int)(width / sourceAspect));
+                rectangle.Height = Math.Min(size.Height, (int)(rectangle.Width / sourceAspect));
                 rectangle.Y = (size.Height - rectangle.Height) / 2;
             }
             else
             {
-                int height = rectangle.Height;
-                rectangle.Width = Math.Min(size.Width, (int)(height * sourceAspect));
+                rectangle.Width = Math.Min(size.Width, (int)(rectangle.Height * sourceAspect));
                 rectangle.X = (size.Width - rectangle.Width) / 2;
             }
             return rectangle;
@@ -779,9 +777,9 @@ namespace vdRay
             if (primitivesRender == null)
                 return null;
             gPoint cameraPosition = pointview.CameraPosition;
-            gPoint gpoint = pointview.CameraPosition + (gPoint)pointview.TargetDirection;
+            gPoint targetPosition = pointview.CameraPosition + (gPoint)pointview.TargetDirection;
             double twistAngle = pointview.TwistAngle;
-            VectorDraw.Render.PrimitivesExport.RenderProperties rprops = new VectorDraw.Render.PrimitivesExport.RenderProperties(primitivesRender, isPerspective, this.FocalLength, this.LensAngle, ViewSize, this.Aspect, twistAngle, cameraPosition, gpoint);
+            VectorDraw.Render.PrimitivesExport.RenderProperties rprops = new VectorDraw.Render.PrimitivesExport.RenderProperties(primitivesRender, isPerspective, this.FocalLength, this.LensAngle, ViewSize, this.Aspect, twistAngle, cameraPosition, targetPosition);
             this.State = vdRayComponent.RenderState.CreatingPov;
             try
             {
@@ -820,14 +818,14 @@ namespace vdRay
             outputFolder = outputFolder.TrimEnd(System.IO.Path.DirectorySeparatorChar) + System.IO.Path.DirectorySeparatorChar;
             Planes planes = new Planes();
             filename = outputFolder + System.IO.Path.GetFileName(filename);
-            System.Collections.Generic.List<string> stringList = new System.Collections.Generic.List<string>();
-            stringList.Add(filename);
+            System.Collections.Generic.List<string> createdFiles = new System.Collections.Generic.List<string>();
+            createdFiles.Add(filename);
             this.m_file = new System.IO.StreamWriter(filename);
             vdRayComponent.WriteDeclares(rprops, this.m_file);
             try
             {
                 this.SetCamera(rprops.IsPerspective);
-                this.setSky(rprops, outputFolder, ref stringList);
+                this.setSky(rprops, outputFolder, ref createdFiles);
                 for (int index = 0; index < rprops.Primitives.lights.Count; ++index)
                 {
                     PrimitiveRender3d.LIGHT light = rprops.Primitives.lights[index];
@@ -845,21 +843,21 @@ namespace vdRay
                         planes.Add(new PovPlane(sectionclip.direction, sectionclip.origin));
                     }
                 }
-                System.Collections.Generic.Dictionary<int, string> dictionary = new System.Collections.Generic.Dictionary<int, string>();
+                System.Collections.Generic.Dictionary<int, string> imagePaths = new System.Collections.Generic.Dictionary<int, string>();
                 this.meterProgress.start("Creating Images", rprops.Primitives.items.Count);
                 foreach (PrimitiveRender3d.PenStylePrimitiveObjects penStylePrimitiveObjects in rprops.Primitives.items)
                 {
                     ImageBind materialImage = penStylePrimitiveObjects.penstyle.MaterialImage;
                     string imageName = materialImage == null || !materialImage.IsValid() ? "" : this.GetImageName(materialImage.Id);
-                    if (imageName != "" && !dictionary.ContainsKey(materialImage.Id))
+                    if (imageName != "" && !imagePaths.ContainsKey(materialImage.Id))
                     {
                         Bitmap bitmap = materialImage.GetBitmap();
                         if (bitmap == null)
                             continue;
                         string imagePath = outputFolder + imageName;
-                        dictionary.Add(materialImage.Id, imagePath);
+                        imagePaths.Add(materialImage.Id, imagePath);
                         bitmap.Save(imagePath, System.Drawing.Imaging.ImageFormat.Tiff);
-                        stringList.Add(imagePath);
+                        createdFiles.Add(imagePath);
                     }
                     this.meterProgress.Progress();
                 }
@@ -871,7 +869,7 @@ namespace vdRay
                     bool isImageRepeated = penStylePrimitiveObjects.penstyle.IsImageRepeated;
                     string imageFilename = "";
                     if (materialImage != null)
-                        dictionary.TryGetValue(materialImage.Id, out imageFilename);
+                        imagePaths.TryGetValue(materialImage.Id, out imageFilename);
                     int triangleCount = 0;
                     Material material = new Material(penStylePrimitiveObjects.penstyle.color, penStylePrimitiveObjects.penstyle.Transparency, penStylePrimitiveObjects.penstyle.Transmit, penStylePrimitiveObjects.penstyle.Ambient, penStylePrimitiveObjects.penstyle.Diffuse, penStylePrimitiveObjects.penstyle.Specular, penStylePrimitiveObjects.penstyle.Roughness, penStylePrimitiveObjects.penstyle.Metallic, penStylePrimitiveObjects.penstyle.Reflection, penStylePrimitiveObjects.penstyle.Refraction, isImageRepeated, imageFilename);
                     this.meterProgress.start("", penStylePrimitiveObjects.items.Count * 3);
@@ -936,7 +934,7 @@ namespace vdRay
             this.m_file.Close();
             this.m_file.Dispose();
             this.m_file = null;
-            return stringList.ToArray();
+            return createdFiles.ToArray();
         }
 
         private Bitmap RenderPrimitives(
@@ -998,7 +996,7 @@ namespace vdRay
                 return this.mPrimitives;
             if (this.Document != null)
             {
-                ProgressMeter meterProgress = this.Document.GlobalRenderProperties.MeterProgress;
+                ProgressMeter savedMeterProgress = this.Document.GlobalRenderProperties.MeterProgress;
                 this.Document.GlobalRenderProperties.MeterProgress = this.meterProgress;
                 try
                 {
@@ -1010,7 +1008,7 @@ namespace vdRay
                 }
                 finally
                 {
-                    this.Document.GlobalRenderProperties.MeterProgress = meterProgress;
+                    this.Document.GlobalRenderProperties.MeterProgress = savedMeterProgress;
                 }
             }
             return this.mPrimitives;

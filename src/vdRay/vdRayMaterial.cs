@@ -364,7 +364,7 @@ namespace vdRay
 			m_reflection = reflection;
 			m_refraction = refraction;
 			m_Metallic = Metallic;
-			bool isAmbZero = (m_ambient == 1);
+			bool isFullAmbient = (m_ambient == 1);
 			bool isTransp = (m_transparency < 1);
 			bool isSpec = (m_specular > 0);
 			bool isRefl = (m_reflection > 0);
@@ -393,7 +393,7 @@ namespace vdRay
 					return MaterialType.Metal;
 				return MaterialType.Mirror;			
 			}
-			else if (isAmbZero)
+			else if (isFullAmbient)
 			{
 				if (isSpec)
 				{
